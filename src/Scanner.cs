@@ -308,6 +308,11 @@ public static class Scanner
 		return list;
 	}
 
+	// Steam addresses come from STEAM_API_BASE / STEAM_COMMUNITY_BASE, read on every request;
+	// unset means the real servers.
+	private static string SteamApi() { return Environment.GetEnvironmentVariable("STEAM_API_BASE") ?? "https://api.steampowered.com"; }
+	private static string SteamCommunity() { return Environment.GetEnvironmentVariable("STEAM_COMMUNITY_BASE") ?? "https://steamcommunity.com"; }
+
 	public static Dictionary<string, object> QueryBans(string steamId, string apiKey)
 	{
 		Dictionary<string, object> res = D("vac", false, "vacCount", 0, "gameBan", false, "gameBanCount", 0,
@@ -321,7 +326,7 @@ public static class Scanner
 			// With no key the Web API is skipped, and only the Community XML path below runs.
 			if (!string.IsNullOrEmpty(apiKey))
 			{
-				string url = "https://api.steampowered.com/ISteamUser/GetPlayerBans/v1/?key=" +
+				string url = SteamApi() + "/ISteamUser/GetPlayerBans/v1/?key=" +
 					Uri.EscapeDataString(apiKey) + "&steamids=" + Uri.EscapeDataString(steamId);
 				using (WebClient wc = new WebClient())
 				{
@@ -363,7 +368,7 @@ public static class Scanner
 
 		try
 		{
-			string url = "https://steamcommunity.com/profiles/" + Uri.EscapeDataString(steamId) + "/?xml=1";
+			string url = SteamCommunity() + "/profiles/" + Uri.EscapeDataString(steamId) + "/?xml=1";
 			using (WebClient wc = new WebClient())
 			{
 				wc.Encoding = Encoding.UTF8;
@@ -1217,48 +1222,52 @@ public static class Scanner
 		if (full)
 		{
 			P(progress, 92, "Журнал событий");
-			try
-			{
-				// timediff is in milliseconds. 2,592,000,000 ms = 30 × 24 × 3600 × 1000, that is
-				// 30 days.
-				string q = "*[System[(EventID=1000 or EventID=1001) and TimeCreated[timediff(@SystemTime) <= 2592000000]]]";
-				EventLogQuery query = new EventLogQuery("Application", PathType.LogName, q);
-				using (EventLogReader reader = new EventLogReader(query))
-				{
-					EventRecord rec;
-					while ((rec = reader.ReadEvent()) != null && events.Count < 100)
-					{
-						try
-						{
-							string msg = "";
-							// FormatDescription can throw or return null when the message
-							// resources are missing, so msg falls back to "".
-							try { msg = rec.FormatDescription() ?? ""; } catch { }
-							// Only crash events whose text names csgo or cs2 are kept. Other
-							// records are read and skipped, and they do not count toward the 100
-							// cap.
-							if (msg.IndexOf("csgo", StringComparison.OrdinalIgnoreCase) < 0 &&
-							    msg.IndexOf("cs2", StringComparison.OrdinalIgnoreCase) < 0) continue;
-							string module = "";
-							// Only the English field labels are matched. Other text leaves module
-							// and code empty.
-							Match m = Regex.Match(msg, @"Faulting module name:\s*([^\r\n,]+)", RegexOptions.IgnoreCase);
-							if (m.Success) module = m.Groups[1].Value.Trim();
-							string code = "";
-							m = Regex.Match(msg, @"Exception code:\s*([0-9a-fx]+)", RegexOptions.IgnoreCase);
-							if (m.Success) code = m.Groups[1].Value.Trim();
-							events.Add(D("time", rec.TimeCreated == null ? "" : Iso(rec.TimeCreated.Value),
-								"id", rec.Id, "module", module, "code", code, "bad", rec.Id == 1000));
-						}
-						catch { }
-						finally { rec.Dispose(); }
-					}
-				}
-			}
+			// In its own method, so a runtime without System.Diagnostics.Eventing.Reader fails
+			// inside this try when the method is compiled, and the catch takes it.
+			try { ReadCrashEvents(events); }
 			catch { }
 		}
 
 		return D("vm", vm, "hosts", D("ok", hostsOk, "entries", hosts), "events", events);
+	}
+
+	private static void ReadCrashEvents(List<object> events)
+	{
+		// timediff is in milliseconds. 2,592,000,000 ms = 30 × 24 × 3600 × 1000, that is
+		// 30 days.
+		string q = "*[System[(EventID=1000 or EventID=1001) and TimeCreated[timediff(@SystemTime) <= 2592000000]]]";
+		EventLogQuery query = new EventLogQuery("Application", PathType.LogName, q);
+		using (EventLogReader reader = new EventLogReader(query))
+		{
+			EventRecord rec;
+			while ((rec = reader.ReadEvent()) != null && events.Count < 100)
+			{
+				try
+				{
+					string msg = "";
+					// FormatDescription can throw or return null when the message
+					// resources are missing, so msg falls back to "".
+					try { msg = rec.FormatDescription() ?? ""; } catch { }
+					// Only crash events whose text names csgo or cs2 are kept. Other
+					// records are read and skipped, and they do not count toward the 100
+					// cap.
+					if (msg.IndexOf("csgo", StringComparison.OrdinalIgnoreCase) < 0 &&
+					    msg.IndexOf("cs2", StringComparison.OrdinalIgnoreCase) < 0) continue;
+					string module = "";
+					// Only the English field labels are matched. Other text leaves module
+					// and code empty.
+					Match m = Regex.Match(msg, @"Faulting module name:\s*([^\r\n,]+)", RegexOptions.IgnoreCase);
+					if (m.Success) module = m.Groups[1].Value.Trim();
+					string code = "";
+					m = Regex.Match(msg, @"Exception code:\s*([0-9a-fx]+)", RegexOptions.IgnoreCase);
+					if (m.Success) code = m.Groups[1].Value.Trim();
+					events.Add(D("time", rec.TimeCreated == null ? "" : Iso(rec.TimeCreated.Value),
+						"id", rec.Id, "module", module, "code", code, "bad", rec.Id == 1000));
+				}
+				catch { }
+				finally { rec.Dispose(); }
+			}
+		}
 	}
 
 	// ---------- findings ----------
@@ -1603,7 +1612,7 @@ public static class Scanner
 					{
 						wc.Encoding = Encoding.UTF8;
 						wc.Headers[HttpRequestHeader.UserAgent] = "ValorChecker/3.0";
-						string xml = wc.DownloadString("https://steamcommunity.com/id/" + Uri.EscapeDataString(vanity) + "/?xml=1");
+						string xml = wc.DownloadString(SteamCommunity() + "/id/" + Uri.EscapeDataString(vanity) + "/?xml=1");
 						// The XML text is searched for the ID, so nothing is parsed. A failed
 						// lookup leaves s unchanged, and the check below then rejects it.
 						Match im = Regex.Match(xml, "<steamID64>(\\d+)</steamID64>");
@@ -1628,7 +1637,7 @@ public static class Scanner
 				{
 					wc.Encoding = Encoding.UTF8;
 					wc.Headers[HttpRequestHeader.UserAgent] = "ValorChecker/3.0";
-					string xml = wc.DownloadString("https://steamcommunity.com/profiles/" + s + "/?xml=1");
+					string xml = wc.DownloadString(SteamCommunity() + "/profiles/" + s + "/?xml=1");
 					Match nm = Regex.Match(xml, @"<steamID><!\[CDATA\[(.*?)\]\]></steamID>");
 					if (nm.Success && string.IsNullOrEmpty(persona)) persona = nm.Groups[1].Value;
 					if (string.IsNullOrEmpty(avatar))
