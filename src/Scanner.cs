@@ -351,9 +351,10 @@ public static class Scanner
 								res["gameBan"] = ToInt(p, "NumberOfGameBans") > 0;
 								res["gameBanCount"] = ToInt(p, "NumberOfGameBans");
 								res["communityBan"] = ToBool(p, "CommunityBanned");
-								// ToBool is true only for a bool, "1" or "true", so the text
-								// "probation" is tested separately.
-								res["tradeBan"] = ToBool(p, "EconomyBan") || Convert.ToString(Get(p, "EconomyBan")) == "probation";
+								// ToBool is true only for a bool, "1" or "true", so the texts
+								// "probation" and "banned" are tested separately, as in the XML path.
+								res["tradeBan"] = ToBool(p, "EconomyBan") || Convert.ToString(Get(p, "EconomyBan")) == "probation" ||
+									Convert.ToString(Get(p, "EconomyBan")) == "banned";
 								res["note"] = "Steam Web API · VAC: " + res["vacCount"] + ", Game Ban: " + res["gameBanCount"];
 								// The method returns here only when a player record was parsed. An
 								// empty players list falls through to the XML path.
@@ -409,6 +410,8 @@ public static class Scanner
 			// The Steam error is written only when no earlier API message is present.
 			if (string.IsNullOrEmpty(Convert.ToString(res["note"])))
 				res["note"] = "Steam: " + e.Message;
+			// Steam did not answer, so the zeroed bans are not a result.
+			res["failed"] = true;
 		}
 		return res;
 	}
@@ -448,12 +451,13 @@ public static class Scanner
 			Dictionary<string, object> sel = (Dictionary<string, object>)selected;
 			string steamId = Convert.ToString(sel["steamId"]);
 			bans = QueryBans(steamId, apiKey);
-			checkedBans = true;
+			checkedBans = !bans.ContainsKey("failed");
 			// The avatar exists only when the XML path ran.
 			string av = Convert.ToString(Get(bans, "avatar"));
 			if (!string.IsNullOrEmpty(av)) sel["avatar"] = av;
 		}
-		// Without full mode or an account, zeroed bans are returned and "checked" stays false.
+		// Without full mode or an account, zeroed bans are returned and "checked" stays false. It is
+		// also false when Steam did not answer the query.
 		if (bans == null)
 			bans = D("vac", false, "vacCount", 0, "gameBan", false, "gameBanCount", 0,
 				"communityBan", false, "tradeBan", false, "note", "");
@@ -770,9 +774,9 @@ public static class Scanner
 							if (n == "MRUList") continue;
 							string v = Convert.ToString(k.GetValue(n));
 							if (string.IsNullOrEmpty(v)) continue;
-							// RunMRU entries end with a "\1" marker. Trimming it keeps the shown
-							// command clean and lets the keyword match work on plain text.
-							v = v.TrimEnd('\u0001', '\0');
+							// RunMRU entries end with a "\1" marker (a backslash and a 1). Trimming it
+							// keeps the shown command clean and lets the keyword match work on plain text.
+							v = Regex.Replace(v.TrimEnd('\u0001', '\0'), @"\\1$", "");
 							runmru.Add(D("name", v, "path", "HKCU\\...\\RunMRU", "time", "", "bad", Suspicious(v)));
 						}
 				}
@@ -1281,8 +1285,8 @@ public static class Scanner
 		bool vac = Convert.ToBoolean(bans["vac"]);
 		bool game = Convert.ToBoolean(bans["gameBan"]);
 		bool steamChecked = Convert.ToBoolean(steam["checked"]);
-		// Ban findings are added only when bans were actually queried, that is in full mode with
-		// an account present.
+		// Ban findings are added only when bans were actually checked, that is in full mode with
+		// an account present and Steam answering.
 		if (steamChecked)
 		{
 			if (vac || game)
@@ -1442,8 +1446,10 @@ public static class Scanner
 			b.AppendLine("Ник: " + sel["persona"]);
 		}
 		Dictionary<string, object> bans = (Dictionary<string, object>)steam["bans"];
-		b.AppendLine("VAC: " + (Convert.ToBoolean(bans["vac"]) ? "БАН (" + bans["vacCount"] + ")" : "чисто"));
-		b.AppendLine("Game Ban: " + (Convert.ToBoolean(bans["gameBan"]) ? "БАН (" + bans["gameBanCount"] + ")" : "чисто"));
+		// Bans that were not checked are not reported as clean.
+		string none = Convert.ToBoolean(steam["checked"]) ? "чисто" : "не проверялся";
+		b.AppendLine("VAC: " + (Convert.ToBoolean(bans["vac"]) ? "БАН (" + bans["vacCount"] + ")" : none));
+		b.AppendLine("Game Ban: " + (Convert.ToBoolean(bans["gameBan"]) ? "БАН (" + bans["gameBanCount"] + ")" : none));
 		b.AppendLine();
 		b.AppendLine("[CS2]");
 		b.AppendLine("Установлена: " + (Convert.ToBoolean(cs["installed"]) ? "да" : "нет"));
@@ -1672,6 +1678,6 @@ public static class Scanner
 		if (string.IsNullOrEmpty(persona)) persona = "SteamID " + s;
 		if (string.IsNullOrEmpty(account)) account = persona;
 		return D("selected", D("account", account, "persona", persona, "steamId", s, "lastLogin", "", "avatar", avatar),
-			"bans", bans, "checked", true);
+			"bans", bans, "checked", !bans.ContainsKey("failed"));
 	}
 }

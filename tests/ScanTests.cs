@@ -83,7 +83,7 @@ public class ScanTests
 		Assert.Equal(new[] { "AIMWARE.EXE-1A2B3C4D.pf" }, Bad(history, "prefetch"));
 		Assert.Equal(2, Rows(history, "prefetch").Count);
 		Assert.Equal(new[] { "nixware_config.txt.lnk" }, Bad(history, "recent"));
-		Assert.Equal(new[] { @"C:\cheats\midnight_loader.exe\1" }, Bad(history, "runmru"));
+		Assert.Equal(new[] { @"C:\cheats\midnight_loader.exe" }, Bad(history, "runmru"));
 		Assert.Equal(2, Rows(history, "runmru").Count);
 		Assert.Equal(new[] { "onetap_cfg" }, Bad(history, "shellbags"));
 		Assert.Contains("skeet_crack.zip", Bad(history, "downloads"));
@@ -99,6 +99,28 @@ public class ScanTests
 		Dictionary<string, object> report = At(data, "report");
 		Assert.Equal((string)report["text"], File.ReadAllText((string)report["path"]));
 		Assert.Contains("VAC: БАН (2)", (string)report["text"]);
+	}
+
+	[Fact]
+	public void FullScan_WhenSteamDoesNotAnswer_TheBansAreNeitherCheckedNorCalledClean()
+	{
+		string api = Environment.GetEnvironmentVariable("STEAM_API_BASE");
+		string community = Environment.GetEnvironmentVariable("STEAM_COMMUNITY_BASE");
+		Environment.SetEnvironmentVariable("STEAM_API_BASE", "http://127.0.0.1:1");
+		Environment.SetEnvironmentVariable("STEAM_COMMUNITY_BASE", "http://127.0.0.1:1");
+		try
+		{
+			Dictionary<string, object> data = Scanner.Run(Input.Key, true, new AppOptions(), null);
+
+			Assert.False((bool)At(data, "steam")["checked"]);
+			Assert.Null(Finding(data, "Steam / VAC"));
+			Assert.Contains("VAC: не проверялся", (string)At(data, "report")["text"]);
+		}
+		finally
+		{
+			Environment.SetEnvironmentVariable("STEAM_API_BASE", api);
+			Environment.SetEnvironmentVariable("STEAM_COMMUNITY_BASE", community);
+		}
 	}
 
 	[Fact]

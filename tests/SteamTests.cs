@@ -36,6 +36,7 @@ public class SteamTests
 	{
 		Assert.Equal("Steam Web API · VAC: 2, Game Ban: 1", Scanner.QueryBans(Input.Banned, Input.Key)["note"]);
 		Assert.False(Scanner.QueryBans(Input.Banned, Input.Key).ContainsKey("persona"));
+		Assert.True((bool)Scanner.QueryBans(Input.Banned, Input.Key)["tradeBan"]);
 		Assert.Equal("Steam Community XML · VAC: 2, Game Ban: 1", Scanner.QueryBans(Input.Banned, "WRONG-KEY")["note"]);
 		Assert.Equal("Steam Community XML · VAC: 0, Game Ban: 0", Scanner.QueryBans(Input.Clean, null)["note"]);
 	}
