@@ -1305,7 +1305,7 @@ public static class Scanner
 
 		Dictionary<string, object> hist = (Dictionary<string, object>)data["history"];
 		List<string> suspNames = new List<string>();
-		List<string> banSources = new List<string>();
+		List<string> sources = new List<string>();
 		string[] sections = new string[] { "prefetch", "recent", "runmru", "userassist", "shellbags", "bam", "downloads" };
 		string[] labels = new string[] { "Prefetch", "Recent", "RunMRU", "UserAssist", "ShellBags", "BAM", "Загрузки" };
 		for (int i = 0; i < sections.Length; i++)
@@ -1318,7 +1318,7 @@ public static class Scanner
 				if (!Convert.ToBoolean(d["bad"])) continue;
 				string name = Convert.ToString(d["name"]);
 				if (!suspNames.Contains(name)) suspNames.Add(name);
-				if (!banSources.Contains(labels[i])) banSources.Add(labels[i]);
+				if (!sources.Contains(labels[i])) sources.Add(labels[i]);
 			}
 		}
 		if (suspNames.Count > 0)
@@ -1328,7 +1328,7 @@ public static class Scanner
 			// five listed plus "и ещё 2".
 			if (suspNames.Count > 5) pretty += " и ещё " + (suspNames.Count - 5);
 			string t = "Следы читов: " + pretty;
-			string d = "Источники: " + string.Join(", ", banSources.ToArray());
+			string d = "Источники: " + string.Join(", ", sources.ToArray());
 			findings.Add(D("level", "bad", "title", t, "desc", d));
 			summary.Add(D("level", "bad", "title", "Найдены следы читов", "desc", pretty + " · " + d));
 		}
@@ -1383,8 +1383,8 @@ public static class Scanner
 		}
 
 		Dictionary<string, object> sec = (Dictionary<string, object>)data["security"];
-		Dictionary<string, object> hsts = (Dictionary<string, object>)sec["hosts"];
-		if (!Convert.ToBoolean(hsts["ok"]))
+		Dictionary<string, object> hosts = (Dictionary<string, object>)sec["hosts"];
+		if (!Convert.ToBoolean(hosts["ok"]))
 		{
 			string s = "В hosts есть записи Steam / Valve.";
 			findings.Add(D("level", "warn", "title", "hosts изменён", "desc", s));
@@ -1472,19 +1472,19 @@ public static class Scanner
 		b.AppendLine();
 		b.AppendLine("[ПРОГРАММЫ]");
 		List<object> inst = prog["installed"] as List<object>;
-		List<object> got = prog["processes"] as List<object>;
+		List<object> procs = prog["processes"] as List<object>;
 		b.AppendLine("Установлено: " + (inst == null ? 0 : inst.Count));
-		b.AppendLine("Процессов: " + (got == null ? 0 : got.Count));
+		b.AppendLine("Процессов: " + (procs == null ? 0 : procs.Count));
 		List<string> suspList = new List<string>();
 		if (inst != null) foreach (object o in inst) { Dictionary<string, object> d = (Dictionary<string, object>)o; if (Convert.ToBoolean(d["bad"])) suspList.Add(Convert.ToString(d["name"])); }
-		if (got != null) foreach (object o in got) { Dictionary<string, object> d = (Dictionary<string, object>)o; if (Convert.ToBoolean(d["bad"])) suspList.Add(Convert.ToString(d["name"])); }
+		if (procs != null) foreach (object o in procs) { Dictionary<string, object> d = (Dictionary<string, object>)o; if (Convert.ToBoolean(d["bad"])) suspList.Add(Convert.ToString(d["name"])); }
 		b.AppendLine("Подозрительных: " + (suspList.Count > 0 ? string.Join(", ", suspList.Distinct().ToArray()) : "нет"));
 		b.AppendLine();
 		b.AppendLine("[БЕЗОПАСНОСТЬ]");
 		List<object> ev = sec["events"] as List<object>;
 		b.AppendLine("События 1000/1001: " + (ev == null ? 0 : ev.Count));
-		Dictionary<string, object> hsts = (Dictionary<string, object>)sec["hosts"];
-		b.AppendLine("hosts: " + (Convert.ToBoolean(hsts["ok"]) ? "чисто" : "изменён"));
+		Dictionary<string, object> hosts = (Dictionary<string, object>)sec["hosts"];
+		b.AppendLine("hosts: " + (Convert.ToBoolean(hosts["ok"]) ? "чисто" : "изменён"));
 		b.AppendLine("VM: " + (Convert.ToBoolean(sec["vm"]) ? "да" : "нет"));
 		b.AppendLine();
 		b.AppendLine("[НАХОДКИ]");
@@ -1532,14 +1532,14 @@ public static class Scanner
 		Dictionary<string, object> prog = ProgramsInfo(full);
 		Dictionary<string, object> sec = SecurityInfo(full, Convert.ToBoolean(sys["vm"]), progress);
 
-		string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "valor-checker-report.txt");
+		string reportPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), "valor-checker-report.txt");
 		Dictionary<string, object> appInfo = D("version", "3.0", "admin", admin, "steamApiKey", apiKey,
-			"options", opt.ToDict(), "reportPath", dir);
+			"options", opt.ToDict(), "reportPath", reportPath);
 		Dictionary<string, object> data = D(
 			"scannedAt", Iso(DateTime.Now), "app", appInfo, "system", sys, "steam", steam,
 			"cs", cs, "history", hist, "programs", prog, "security", sec,
 			"findings", L(),
-			"report", D("path", dir, "text", "", "stats", D("bad", 0, "warn", 0, "ok", 0, "total", 0)));
+			"report", D("path", reportPath, "text", "", "stats", D("bad", 0, "warn", 0, "ok", 0, "total", 0)));
 		// Findings must be in data before BuildReport runs, because the report prints them.
 		Dictionary<string, object> built = BuildFindings(data);
 		data["findings"] = built["findings"];
@@ -1559,12 +1559,12 @@ public static class Scanner
 		// ok is whatever is left of total after bad and warn, floored at 0. For example, 2 bad and
 		// 3 warn give 16.
 		int ok = Math.Max(0, total - bad - warn);
-		data["report"] = D("path", dir, "text", txt, "stats", D("bad", bad, "warn", warn, "ok", ok, "total", total));
+		data["report"] = D("path", reportPath, "text", txt, "stats", D("bad", bad, "warn", warn, "ok", ok, "total", total));
 		if (full)
 		{
 			// The report file is written only in full mode. UTF8Encoding(true) puts a BOM at the
 			// start of the file.
-			try { File.WriteAllText(dir, txt, new UTF8Encoding(true)); }
+			try { File.WriteAllText(reportPath, txt, new UTF8Encoding(true)); }
 			catch { }
 		}
 		P(progress, 100, "Готово");
