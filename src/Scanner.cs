@@ -283,7 +283,7 @@ public static class Scanner
 			{
 				// FromUnixTimeSeconds throws on out-of-range seconds. dt then stays MinValue, and
 				// lastLogin becomes "".
-				try { DateTimeOffset off = DateTimeOffset.FromUnixTimeSeconds(ts64); dt = off.LocalDateTime; }
+				try { dt = DateTimeOffset.FromUnixTimeSeconds(ts64).LocalDateTime; }
 				catch { }
 			}
 			list.Add(D("account", string.IsNullOrEmpty(account) ? "—" : account,
@@ -337,8 +337,7 @@ public static class Scanner
 					Dictionary<string, object> root = ser.Deserialize<Dictionary<string, object>>(json);
 					if (root != null && root.ContainsKey("players"))
 					{
-						object players = root["players"];
-						System.Collections.IList ls = players as System.Collections.IList;
+						System.Collections.IList ls = root["players"] as System.Collections.IList;
 						if (ls != null && ls.Count > 0)
 						{
 							Dictionary<string, object> p = ls[0] as Dictionary<string, object>;
@@ -572,7 +571,7 @@ public static class Scanner
 		};
 		try
 		{
-			System.Collections.Generic.Queue<string> con = new System.Collections.Generic.Queue<string>();
+			Queue<string> tail = new Queue<string>();
 			// FileShare.ReadWrite allows the log to be read while the game still has it open for
 			// writing.
 			using (FileStream fs = new FileStream(logPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -581,14 +580,14 @@ public static class Scanner
 				string line;
 				while ((line = sr.ReadLine()) != null)
 				{
-					con.Enqueue(line);
+					tail.Enqueue(line);
 					// Only the last 600 lines are kept, so matches older than that window are not
 					// seen.
-					if (con.Count > 600) con.Dequeue();
+					if (tail.Count > 600) tail.Dequeue();
 				}
 			}
 			HashSet<string> seen = new HashSet<string>();
-			foreach (string line in con)
+			foreach (string line in tail)
 				foreach (object[] p in patterns)
 					if (Regex.IsMatch(line, Convert.ToString(p[0]), RegexOptions.IgnoreCase))
 					{
@@ -1017,7 +1016,6 @@ public static class Scanner
 	{
 		List<object> installed = new List<object>();
 		List<object> procs = new List<object>();
-		List<object> usb = new List<object>();
 
 		object[][] roots = new object[][] {
 			new object[] { Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall" },
@@ -1082,7 +1080,7 @@ public static class Scanner
 		}
 		catch { }
 
-		usb = CollectUsb();
+		List<object> usb = CollectUsb();
 
 		return D("installed", installed, "processes", procs, "usb", usb);
 	}
@@ -1541,8 +1539,7 @@ public static class Scanner
 			"findings", L(),
 			"report", D("path", reportPath, "text", "", "stats", D("bad", 0, "warn", 0, "ok", 0, "total", 0)));
 		// Findings must be in data before BuildReport runs, because the report prints them.
-		Dictionary<string, object> built = BuildFindings(data);
-		data["findings"] = built["findings"];
+		data["findings"] = BuildFindings(data)["findings"];
 		P(progress, 96, "Формирование отчёта…");
 		string txt = BuildReport(data);
 		int bad = 0, warn = 0;
